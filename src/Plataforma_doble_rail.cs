@@ -2,6 +2,7 @@ namespace Subassembly
 {
     using System;
     using System.IO;
+    using System.Linq;
     using System.CodeDom.Compiler;
     using System.Reflection;
     using System.Windows.Forms;
@@ -21,9 +22,8 @@ namespace Subassembly
             // executable's folder.
             string folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);            string dllFile = Path.Combine(folder, "c4a9477fc949451894f4a562f332cb3b_Proxy.dll");            string templateFolder = Path.GetDirectoryName(Application.ExecutablePath);            string templateFile = Path.Combine(templateFolder, "ProxyDllTemplate.tpl") ;
             bool needToCompile = false ;
-            // The library is rebuilt when it is missing, or when the template is strictly newer.
-            // If the library exists but the template does not, the constructor returns before
-            // loading, so every method field stays null.
+            // The library is rebuilt when it is missing, or when the template is strictly newer;
+            // otherwise the existing library is loaded, even without a template.
             if (!File.Exists(dllFile))
                 needToCompile = true ;
             else if (File.Exists(templateFile))
@@ -33,8 +33,6 @@ namespace Subassembly
                 if (dllLastModifiedTime < templateLastModifiedTime)
                     needToCompile = true ;
             }
-            else
-                return;
 
             if (needToCompile)
             {
@@ -64,8 +62,8 @@ namespace Subassembly
         {
             try
             {
-                // Any failure while loading or creating the instance is swallowed, leaving the
-                // fields that were not yet assigned null.
+                // Any failure while loading or creating the instance escapes this static
+                // constructor, so the class cannot be initialized.
                 Assembly assembly = Assembly.LoadFrom(dllFile);
                 // Passing true makes a missing type throw instead of returning null.
                 Type type = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Plataforma_doble_rail", true);
@@ -78,8 +76,9 @@ namespace Subassembly
                 // static.
                 _subassemblyProxy = Activator.CreateInstance(type);
             }
-            catch( Exception )
+            catch( Exception e )
             {
+                throw new ApplicationException("Failed to load the proxy library!", e);
             }
         }
 
@@ -97,7 +96,7 @@ namespace Subassembly
                 cr = pvdr.CompileAssemblyFromSource(parameters, sourceCodes);
                 if( cr.Errors.HasErrors )
                 {
-                    throw new ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<CompilerError>()));
                 }
             }
             finally

@@ -47,13 +47,15 @@ public class SubassemblyTests : IDisposable
     }
 
     [Fact]
-    public void TheProxyIsReusedUntilTheTemplateIsNewer()
+    public void TheProxyIsReusedUntilTheTemplateIsNewerOrWithoutOne()
     {
         Run();
         File.WriteAllText(template, File.ReadAllText(template).Replace("Say(\"Draw\")", "Say(\"Edited\")"));
         TouchTemplate(-1);
         Assert.DoesNotContain("Edited", Run().output);
         TouchTemplate(1);
+        Assert.Contains("Edited", Run().output);
+        File.Delete(template);
         Assert.Contains("Edited", Run().output);
     }
 
@@ -67,15 +69,5 @@ public class SubassemblyTests : IDisposable
         Assert.NotEqual(0, code);
         Assert.Contains("Failed to compile assembly from source!", output);
         Assert.False(File.Exists(proxy));
-    }
-
-    [Fact]
-    public void AProxyWithoutATemplateLeavesTheMembersUnset()
-    {
-        Run();
-        File.Delete(template);
-        var (code, output) = Run();
-        Assert.NotEqual(0, code);
-        Assert.Contains("NullReferenceException", output);
     }
 }
