@@ -20,10 +20,13 @@ namespace Subassembly
         {
             // The library is written next to this assembly, but the template is read from the host
             // executable's folder.
-            string folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);            string dllFile = Path.Combine(folder, "c4a9477fc949451894f4a562f332cb3b_Proxy.dll");            string templateFolder = Path.GetDirectoryName(Application.ExecutablePath);            string templateFile = Path.Combine(templateFolder, "ProxyDllTemplate.tpl") ;
+            string folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string dllFile = Path.Combine(folder, "c4a9477fc949451894f4a562f332cb3b_Proxy.dll");
+            string templateFolder = Path.GetDirectoryName(Application.ExecutablePath);
+            string templateFile = Path.Combine(templateFolder, "ProxyDllTemplate.tpl") ;
             bool needToCompile = false ;
-            // The library is rebuilt when it is missing, or when the template is strictly newer;
-            // otherwise the existing library is loaded, even without a template.
+            // The library is rebuilt when it is missing, or when the template is strictly newer.
+            // Otherwise the existing library is loaded, even without a template.
             if (!File.Exists(dllFile))
                 needToCompile = true ;
             else if (File.Exists(templateFile))
@@ -40,7 +43,7 @@ namespace Subassembly
                 
                 // replace the name of the class in the file
                 sourceCodes = sourceCodes.Replace("%SubassemblyClassName_Proxy%", "Plataforma_doble_rail");
-                                                sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "c4a9477fc949451894f4a562f332cb3b");
+                sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "c4a9477fc949451894f4a562f332cb3b");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "13.5.131.0");
 
                                                                                 string ReferenceFile1 = "System.Windows.Forms.dll";                string ReferenceFile2 = "Microsoft.CSharp.dll";                string ReferenceFile3 = "System.dll";
