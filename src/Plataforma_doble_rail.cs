@@ -46,8 +46,7 @@ namespace Subassembly
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "c4a9477fc949451894f4a562f332cb3b");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "13.5.131.0");
 
-                                                                                string ReferenceFile1 = "System.Windows.Forms.dll";                string ReferenceFile2 = "Microsoft.CSharp.dll";                string ReferenceFile3 = "System.dll";
-                string[] referencedFiles = new string[] { ReferenceFile1, ReferenceFile2, ReferenceFile3 } ;
+                string[] referencedFiles = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" } ;
 
                 // If compilation then throws, the old library is already gone. The
                 // ApplicationException escapes this static constructor, so the class cannot be
